@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Text;
+
+
+/// <summary>
+/// Each frame is a two-byte big-endian length followed by that many UTF-16 little-endian bytes.
+/// </summary>
+public class StreamString
+{
+    private Stream ioStream;
+    private UnicodeEncoding streamEncoding;
+
+    public StreamString(Stream ioStream)
+    {
+        this.ioStream = ioStream;
+        streamEncoding = new UnicodeEncoding();
+    }
+
+    public string ReadString()
+    {
+        try
+        {
+            int len = 0;
+
+            // Bytes 0x01 0x02 give a length of 258. At end of stream ReadByte returns -1, which
+            // makes the length negative. The array allocation then throws, and the method returns
+            // an empty string.
+            len = ioStream.ReadByte() * 256;
+            len += ioStream.ReadByte();
+            var inBuffer = new byte[len];
+            ioStream.Read(inBuffer, 0, len);
+
+            return streamEncoding.GetString(inBuffer);
+        }
+        catch (Exception ex)
+        {
+            return "";
+        }
+    }
+
+    public int WriteString(string outString)
+    {
+        try
+        {
+
+            byte[] outBuffer = streamEncoding.GetBytes(outString);
+            int len = outBuffer.Length;
+            // The length is capped at 65535, the largest value two bytes can hold.
+            if (len > UInt16.MaxValue)
+            {
+                len = (int)UInt16.MaxValue;
+            }
+            ioStream.WriteByte((byte)(len / 256));
+            ioStream.WriteByte((byte)(len & 255));
+            ioStream.Write(outBuffer, 0, len);
+            ioStream.Flush();
+
+            // The count includes the two header bytes, so "hi" gives 4 + 2 = 6.
+            return outBuffer.Length + 2;
+        }
+        catch (Exception ex)
+        {
+            return 0;
+        }
+    }
+}
