@@ -216,8 +216,8 @@ namespace talleRex
         }
 
         /// <summary>
-        /// The service runs as LocalSystem, so no credentials are given. Committed is wired up
-        /// here.
+        /// The service runs as LocalSystem, so no credentials are given. AfterInstall and
+        /// Committed are wired up here.
         /// </summary>
         private void InitializeComponent()
         {
@@ -233,6 +233,7 @@ namespace talleRex
             serviceInstaller1.DisplayName = "SOLVEMEX lanvevex Registered Device service";
             serviceInstaller1.ServiceName = "SOLVEMEX_lanvevex_RDSERVICE";
             serviceInstaller1.StartType = ServiceStartMode.Automatic;
+            serviceInstaller1.AfterInstall += new InstallEventHandler(serviceInstaller1_AfterInstall);
             serviceInstaller1.Committed += new InstallEventHandler(serviceInstaller1_Committed);
 
             Installers.AddRange(new Installer[] { serviceProcessInstaller1, serviceInstaller1 });
