@@ -224,7 +224,7 @@ namespace QuaviNor
             if (pipeClient.IsConnected)
                 pipeClient.Close();
 
-            if (server.IsConnected)
+            if (server != null && server.IsConnected)
                 server.Close();
 
             Thread.Sleep(60);
