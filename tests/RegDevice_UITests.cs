@@ -4,7 +4,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using QuaviNor;
@@ -61,6 +63,11 @@ public class RegDevice_UITests : IDisposable
 
         service.WriteString("MSG:hello");
         Assert.Equal("Baloon hello", NextEvent());
+        byte[] frame = new byte[] { 0, 10 }.Concat(Encoding.Unicode.GetBytes("MSG:!")).ToArray();
+        server.Write(frame, 0, 5);
+        Thread.Sleep(100);
+        server.Write(frame, 5, 7);
+        Assert.Equal("Baloon !", NextEvent());
         service.WriteString("REG:done");
         Assert.Equal("Baloon done", NextEvent());
         service.WriteString("REG_PIN?");
@@ -110,11 +117,11 @@ public class RegDevice_UITests : IDisposable
         Assert.Equal(new Size(3, 2), ((Bitmap)image).Size);
 
         processMessage.Invoke(regDevice, new object[] { "IMAGE:not base64!" });
-        foreach (string message in new[] { "CAPTURE_DONE:1", "MSG:2", "STATUS:3", "MULTI_CAPTURE:4" })
+        foreach (string message in new[] { "CAPTURE_DONE:1", "MSG:2", "STATUS:3", "MULTI_CAPTURE:4", "SELECT_IRIS5" })
         {
             processMessage.Invoke(regDevice, new object[] { message });
         }
-        Assert.Equal(new[] { "CAPTURE_DONE 1", "MSG 2", "STATUS 3", "GRP_CAPTURE 4" }, events.ToArray());
+        Assert.Equal(new[] { "CAPTURE_DONE 1", "MSG 2", "STATUS 3", "GRP_CAPTURE 4", "SELECT_IRIS 5" }, events.ToArray());
         regDevice.Dispose();
     }
 }

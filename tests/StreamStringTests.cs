@@ -1,5 +1,8 @@
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 public class StreamStringTests
@@ -22,5 +25,21 @@ public class StreamStringTests
         new StreamString(ms).WriteString(new string('x', 40000));
         Assert.Equal(2 + 65535, ms.Length);
         Assert.Equal(new byte[] { 255, 255 }, ms.ToArray().Take(2));
+    }
+
+    [Fact]
+    public void AFrameMayArriveInChunks()
+    {
+        using (var reader = new AnonymousPipeServerStream(PipeDirection.In))
+        using (var writer = new AnonymousPipeClientStream(PipeDirection.Out, reader.ClientSafePipeHandle))
+        {
+            Task.Run(() =>
+            {
+                writer.Write(new byte[] { 0, 4, (byte)'h', 0 }, 0, 4);
+                Thread.Sleep(100);
+                writer.Write(new byte[] { (byte)'i', 0 }, 0, 2);
+            });
+            Assert.Equal("hi", new StreamString(reader).ReadString());
+        }
     }
 }

@@ -317,8 +317,7 @@ namespace QuaviNor
                             {
                                 len = server.ReadByte() * 256;
                                 len += server.ReadByte();
-                                var inBuffer = new byte[len];
-                                server.Read(inBuffer, 0, len);
+                                var inBuffer = new BinaryReader(server).ReadBytes(len);
                                 PipeRead += new UnicodeEncoding().GetString(inBuffer);
                             }
                             catch (Exception ex)
@@ -426,7 +425,7 @@ namespace QuaviNor
                 }
                 else if (data.Contains("SELECT_IRIS"))
                 {
-                    string msg = data.Replace("MULTI_CAPTURE:", "");
+                    string msg = data.Replace("SELECT_IRIS", "");
                     MessageEvent("SELECT_IRIS", msg);
                 }
                 else if (data.Contains("CAPTURE_DONE:"))
@@ -507,8 +506,7 @@ namespace QuaviNor
                     return "";
                 len = tmp * 256;
                 len += ioStream.ReadByte();
-                var inBuffer = new byte[len];
-                ioStream.Read(inBuffer, 0, len);
+                var inBuffer = new BinaryReader(ioStream).ReadBytes(len);
 
                 return streamEncoding.GetString(inBuffer);
             }

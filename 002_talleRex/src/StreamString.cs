@@ -24,12 +24,11 @@ public class StreamString
             int len = 0;
 
             // Bytes 0x01 0x02 give a length of 258. At end of stream ReadByte returns -1, which
-            // makes the length negative. The array allocation then throws, and the method returns
+            // makes the length negative. ReadBytes then throws, and the method returns
             // an empty string.
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
-            var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            var inBuffer = new BinaryReader(ioStream).ReadBytes(len);
 
             return streamEncoding.GetString(inBuffer);
         }
