@@ -88,11 +88,13 @@ namespace talleRex
                 store.Close();
 
                 X509Chain X509Chain = new X509Chain();
-                // The result of Build is ignored. ChainElements still lists the leaf first,
-                // followed by whatever issuers could be found.
-                X509Chain.Build(cer);
+                // The chain's root is not trusted until it is installed below, so the chain is taken
+                // when Build succeeds or its only fault is that untrusted root. The local issuers
+                // publish no revocation list. ChainElements lists the leaf first and the root last.
+                X509Chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                bool chainValid = X509Chain.Build(cer) || X509Chain.ChainStatus.All(s => s.Status == X509ChainStatusFlags.UntrustedRoot);
 
-                for (int i = 0; i < X509Chain.ChainElements.Count; i++)
+                for (int i = 0; chainValid && i < X509Chain.ChainElements.Count; i++)
                 {
                     X509Certificate2 certificate = X509Chain.ChainElements[i].Certificate;
                     if (certificate != null)
@@ -119,19 +121,23 @@ namespace talleRex
                             }
                             store.Close();
 
-                            store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                            store.Open(OpenFlags.ReadWrite);
-                            if (!store.Certificates.Contains(certificate))
+                            // Only the root is trusted as a root; an intermediate stays in the CA store.
+                            if (i == X509Chain.ChainElements.Count - 1)
                             {
-                                store.Add(certificate);
+                                store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+                                store.Open(OpenFlags.ReadWrite);
+                                if (!store.Certificates.Contains(certificate))
+                                {
+                                    store.Add(certificate);
+                                }
+                                store.Close();
                             }
-                            store.Close();
                         }
                     }
                 }
 
                 // Added https:// trust
-                Process set_https = new Process();
+                using Process set_https = new Process();
                 // Redirecting output needs UseShellExecute set to false. The port argument must
                 // match the port the web host listens on.
                 set_https.StartInfo.UseShellExecute = false;
@@ -141,10 +147,10 @@ namespace talleRex
                 set_https.StartInfo.Arguments = "11300";
                 set_https.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 set_https.Start();
-                // Both streams are read to the end before the wait, so the method does not return
-                // until the script finishes.
+                // Standard error is read in the background while standard output is read to the end,
+                // so neither pipe fills and blocks the script; the method returns once it finishes.
+                var error = set_https.StandardError.ReadToEndAsync();
                 string output = set_https.StandardOutput.ReadToEnd();
-                string error = set_https.StandardError.ReadToEnd();
                 set_https.WaitForExit();
 
                 
