@@ -23,8 +23,8 @@ public class StreamStringTests
 
         ms = new MemoryStream();
         new StreamString(ms).WriteString(new string('x', 40000));
-        Assert.Equal(2 + 65535, ms.Length);
-        Assert.Equal(new byte[] { 255, 255 }, ms.ToArray().Take(2));
+        Assert.Equal(2 + 65534, ms.Length);
+        Assert.Equal(new byte[] { 255, 254 }, ms.ToArray().Take(2));
     }
 
     [Fact]

@@ -355,9 +355,9 @@ namespace QuaviNor
                                     var outBuffer = new UnicodeEncoding().GetBytes(PipeWrite );
                                     PipeWrite = "";
                                     int len = outBuffer.Length;
-                                    if (len > UInt16.MaxValue)
+                                    if (len > UInt16.MaxValue - 1)
                                     {
-                                        len = (int)UInt16.MaxValue;
+                                        len = (int)UInt16.MaxValue - 1;
                                     }
                                     server.WriteByte((byte)(len / 256));
                                     server.WriteByte((byte)(len & 255));
@@ -515,16 +515,16 @@ namespace QuaviNor
             {
                 var outBuffer = streamEncoding.GetBytes(outString);
                 int len = outBuffer.Length;
-                if (len > UInt16.MaxValue)
+                if (len > UInt16.MaxValue - 1)
                 {
-                    len = (int)UInt16.MaxValue;
+                    len = (int)UInt16.MaxValue - 1;
                 }
                 ioStream.WriteByte((byte)(len / 256));
                 ioStream.WriteByte((byte)(len & 255));
                 ioStream.Write(outBuffer, 0, len);
                 ioStream.Flush();
 
-                return outBuffer.Length + 2;
+                return len + 2;
             }
         }
     }

@@ -45,10 +45,11 @@ public class StreamString
 
             byte[] outBuffer = streamEncoding.GetBytes(outString);
             int len = outBuffer.Length;
-            // The length is capped at 65535, the largest value two bytes can hold.
-            if (len > UInt16.MaxValue)
+            // The length is capped at 65534, the largest even value two bytes can hold, so no
+            // UTF-16 code unit is split.
+            if (len > UInt16.MaxValue - 1)
             {
-                len = (int)UInt16.MaxValue;
+                len = (int)UInt16.MaxValue - 1;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
@@ -56,7 +57,7 @@ public class StreamString
             ioStream.Flush();
 
             // The count includes the two header bytes, so "hi" gives 4 + 2 = 6.
-            return outBuffer.Length + 2;
+            return len + 2;
         }
         catch (Exception ex)
         {
