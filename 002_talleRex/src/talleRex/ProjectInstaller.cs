@@ -148,9 +148,11 @@ namespace talleRex
                 set_https.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 set_https.Start();
                 // Standard error is read in the background while standard output is read to the end,
-                // so neither pipe fills and blocks the script; the method returns once it finishes.
+                // so neither pipe fills and blocks the script. Both are read to the end, and the
+                // method returns once the script finishes.
                 var error = set_https.StandardError.ReadToEndAsync();
                 string output = set_https.StandardOutput.ReadToEnd();
+                error.Wait();
                 set_https.WaitForExit();
 
                 
