@@ -297,7 +297,6 @@ namespace QuaviNor
                 }
                 catch (Exception ex)
                 {
-                    string s = ex.Message;
                 }
             });
             pipeSrv.Start();
@@ -357,7 +356,7 @@ namespace QuaviNor
                                     int len = outBuffer.Length;
                                     if (len > UInt16.MaxValue - 1)
                                     {
-                                        len = (int)UInt16.MaxValue - 1;
+                                        len = UInt16.MaxValue - 1;
                                     }
                                     server.WriteByte((byte)(len / 256));
                                     server.WriteByte((byte)(len & 255));
@@ -517,7 +516,7 @@ namespace QuaviNor
                 int len = outBuffer.Length;
                 if (len > UInt16.MaxValue - 1)
                 {
-                    len = (int)UInt16.MaxValue - 1;
+                    len = UInt16.MaxValue - 1;
                 }
                 ioStream.WriteByte((byte)(len / 256));
                 ioStream.WriteByte((byte)(len & 255));

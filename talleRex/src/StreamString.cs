@@ -49,7 +49,7 @@ public class StreamString
             // UTF-16 code unit is split.
             if (len > UInt16.MaxValue - 1)
             {
-                len = (int)UInt16.MaxValue - 1;
+                len = UInt16.MaxValue - 1;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));

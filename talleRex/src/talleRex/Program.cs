@@ -14,7 +14,7 @@ namespace talleRex
     public class Program
     {
         public String test;
-        public static nint m_hConnect = new IntPtr(0);
+        public static IntPtr m_hConnect = new IntPtr(0);
         public static string allowedOrigin = "*";
         public static bool working = false;
         public static int devtype = 0;
