@@ -35,9 +35,9 @@ namespace talleRex
         {
             try
             {
-                ConnectionOptions scope = new ConnectionOptions();
-                scope.Impersonation = ImpersonationLevel.Impersonate;
-                ManagementScope mScope = new ManagementScope(@"root\CIMV2", scope);
+                ConnectionOptions options = new ConnectionOptions();
+                options.Impersonation = ImpersonationLevel.Impersonate;
+                ManagementScope mScope = new ManagementScope(@"root\CIMV2", options);
                 mScope.Connect();
 
                 ManagementObject job = new ManagementObject("Win32_Service.Name='" + serviceInstaller1.ServiceName + "'");
@@ -87,16 +87,16 @@ namespace talleRex
                 }
                 store.Close();
 
-                X509Chain X509Chain = new X509Chain();
+                X509Chain chain = new X509Chain();
                 // The chain's root is not trusted until it is installed below, so the chain is taken
                 // when Build succeeds or its only fault is that untrusted root. The local issuers
                 // publish no revocation list. ChainElements lists the leaf first and the root last.
-                X509Chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                bool chainValid = X509Chain.Build(cer) || X509Chain.ChainStatus.All(s => s.Status == X509ChainStatusFlags.UntrustedRoot);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                bool chainValid = chain.Build(cer) || chain.ChainStatus.All(s => s.Status == X509ChainStatusFlags.UntrustedRoot);
 
-                for (int i = 0; chainValid && i < X509Chain.ChainElements.Count; i++)
+                for (int i = 0; chainValid && i < chain.ChainElements.Count; i++)
                 {
-                    X509Certificate2 certificate = X509Chain.ChainElements[i].Certificate;
+                    X509Certificate2 certificate = chain.ChainElements[i].Certificate;
                     if (certificate != null)
                     {
                         // Element 0 is the pfx certificate itself. It was added above, so this
@@ -122,7 +122,7 @@ namespace talleRex
                             store.Close();
 
                             // Only the root is trusted as a root; an intermediate stays in the CA store.
-                            if (i == X509Chain.ChainElements.Count - 1)
+                            if (i == chain.ChainElements.Count - 1)
                             {
                                 store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                                 store.Open(OpenFlags.ReadWrite);
